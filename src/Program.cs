@@ -87,11 +87,11 @@ internal sealed class ClientWindow : Form {
 
   private void Install() {
     if (busy || available == null) return;
-    // The release is captured before the dialog so a check finishing meanwhile cannot swap the
-    // package being installed.
-    ClientRelease release = available;
-    if (MessageBox.Show(this, "升级到 " + release.Version + "？\n\n" + release.Notes + "\n\n将下载并替换当前客户端，再自动打开。原位置与桌面快捷方式保留，账号和云端数据不变。", "访安通更新", MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK) return;
-    busy = true; check.Enabled = install.Enabled = false; status.Text = "正在下载并校验更新，请稍候…";
+    // The release is captured and busy is set before the dialog, so a check or exit chosen from the
+    // tray meanwhile is refused and cannot swap the package or clear busy while it downloads.
+    ClientRelease release = available; busy = true;
+    if (MessageBox.Show(this, "升级到 " + release.Version + "？\n\n" + release.Notes + "\n\n将下载并替换当前客户端，再自动打开。原位置与桌面快捷方式保留，账号和云端数据不变。", "访安通更新", MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK) { busy = false; return; }
+    check.Enabled = install.Enabled = false; status.Text = "正在下载并校验更新，请稍候…";
     System.ComponentModel.BackgroundWorker worker = new System.ComponentModel.BackgroundWorker();
     // If starting the helper fails, the downloaded package is deleted and the exception rethrown,
     // so the completed handler sees e.Error and the current version stays.
