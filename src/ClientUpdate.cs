@@ -113,7 +113,7 @@ internal static class ClientUpdater {
     request.AllowAutoRedirect = false;
     request.Timeout = 15000;
     request.ReadWriteTimeout = 15000;
-    request.UserAgent = "FangAnTong-Windows/1.3.2026.1016";
+    request.UserAgent = "FangAnTong-Windows/" + CurrentVersion;
     request.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
     request.AutomaticDecompression = DecompressionMethods.None;
     // This is an overall cap of 90 seconds. The 15-second timeouts apply to single operations

@@ -41,7 +41,7 @@ internal sealed class ClientWindow : Form {
     BackColor = System.Drawing.Color.FromArgb(246, 249, 251); Font = new System.Drawing.Font("Microsoft YaHei UI", 10f);
     Icon = System.Drawing.Icon.ExtractAssociatedIcon(ClientUpdater.OwnPath);
     Label title = new Label { Text = "访安通", Location = new System.Drawing.Point(28, 22), Size = new System.Drawing.Size(320, 38), Font = new System.Drawing.Font(Font.FontFamily, 20f, System.Drawing.FontStyle.Bold), ForeColor = System.Drawing.Color.FromArgb(24, 61, 77) };
-    Label version = new Label { Text = "Windows 客户端  1.3.2026.1016", Location = new System.Drawing.Point(30, 65), AutoSize = true, ForeColor = System.Drawing.Color.FromArgb(88, 107, 118) };
+    Label version = new Label { Text = "Windows 客户端  " + ClientUpdater.CurrentVersion, Location = new System.Drawing.Point(30, 65), AutoSize = true, ForeColor = System.Drawing.Color.FromArgb(88, 107, 118) };
     Button open = new Button { Text = "打开工作台", Location = new System.Drawing.Point(30, 104), Size = new System.Drawing.Size(420, 46), BackColor = System.Drawing.Color.FromArgb(28, 98, 112), ForeColor = System.Drawing.Color.White, FlatStyle = FlatStyle.Flat }; open.Click += delegate { Launcher.OpenWorkspace(); };
     check = new Button { Text = "检查更新", Location = new System.Drawing.Point(30, 166), Size = new System.Drawing.Size(128, 36) }; check.Click += delegate { Check(true); };
     Button shortcut = new Button { Text = "创建桌面快捷方式", Location = new System.Drawing.Point(176, 166), Size = new System.Drawing.Size(180, 36) }; shortcut.Click += delegate { Launcher.CreateDesktopShortcut(false); };
@@ -79,7 +79,7 @@ internal sealed class ClientWindow : Form {
       // A silent startup check leaves the status text untouched on failure; only a manual check
       // reports the error.
       if (e.Error != null) { if (manual) status.Text = "检查失败：请确认网络可用后重试。当前版本仍可使用。"; }
-      else { ClientRelease latest = (ClientRelease)e.Result; available = latest.VersionCode > 2026101601 ? latest : null; install.Visible = available != null; status.Text = available == null ? "当前已是最新版本。网页功能随云端更新。" : "发现新版 " + latest.Version + "。点击下方按钮升级。"; }
+      else { ClientRelease latest = (ClientRelease)e.Result; available = latest.VersionCode > ClientUpdater.CurrentVersionCode ? latest : null; install.Visible = available != null; status.Text = available == null ? "当前已是最新版本。网页功能随云端更新。" : "发现新版 " + latest.Version + "。点击下方按钮升级。"; }
       worker.Dispose();
     };
     worker.RunWorkerAsync();
