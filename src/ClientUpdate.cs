@@ -71,13 +71,13 @@ internal static class ClientUpdater {
         || release.Notes.Length > 1000 || release.Notes.IndexOf('\0') >= 0) {
       throw new InvalidDataException("更新信息未通过安全检查。");
     }
-    int codeComparison = version.CompareTo(new Version(CurrentVersion));
+    int versionComparison = version.CompareTo(new Version(CurrentVersion));
     // The version code and the dotted version must move in the same direction. A higher code needs
     // a higher version, an equal code needs an equal version, and a lower code needs a lower
     // version. Otherwise the manifest is rejected as inconsistent.
-    if ((release.VersionCode > CurrentVersionCode && codeComparison <= 0)
-        || (release.VersionCode == CurrentVersionCode && codeComparison != 0)
-        || (release.VersionCode < CurrentVersionCode && codeComparison >= 0)) {
+    if ((release.VersionCode > CurrentVersionCode && versionComparison <= 0)
+        || (release.VersionCode == CurrentVersionCode && versionComparison != 0)
+        || (release.VersionCode < CurrentVersionCode && versionComparison >= 0)) {
       throw new InvalidDataException("更新版本信息不一致。");
     }
     return release;
@@ -242,7 +242,7 @@ internal static class ClientUpdater {
     if (Hash(helper) != helperHash) { throw new IOException("升级助手复制失败。"); }
     // This one-time token is passed on the command line and must be echoed as the first pipe
     // message. It is 64 hex characters, which matches the pattern RunHelper checks on args[4].
-    string step = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
+    string token = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
     string pipeName = "FangAnTong-update-" + Guid.NewGuid().ToString("N");
     PipeSecurity pipeSecurity = new PipeSecurity();
     // The pipe ACL is limited to the current user for the same reason.
@@ -255,7 +255,7 @@ internal static class ClientUpdater {
         1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, pipeSecurity)) {
         ProcessStartInfo info = new ProcessStartInfo(helper, "--apply-update " + pipeName + " "
           + self.Id.ToString(CultureInfo.InvariantCulture) + " "
-          + self.StartTime.ToUniversalTime().Ticks.ToString(CultureInfo.InvariantCulture) + " " + step);
+          + self.StartTime.ToUniversalTime().Ticks.ToString(CultureInfo.InvariantCulture) + " " + token);
         info.UseShellExecute = false; info.CreateNoWindow = true; info.WorkingDirectory = directory;
         using (Process child = Process.Start(info)) {
           IAsyncResult connecting = pipe.BeginWaitForConnection(null, null);
@@ -270,7 +270,7 @@ internal static class ClientUpdater {
           // Disposing the pipe after 20 seconds unblocks any pending Send or Receive, so a stalled
           // helper cannot hang the client.
           using (Timer connectionTimeout = new Timer(delegate { pipe.Dispose(); }, null, 20000, Timeout.Infinite)) {
-            Send(pipe, step);
+            Send(pipe, token);
             Send(pipe, OwnPath);
             Send(pipe, stage);
             Send(pipe, helperHash);
