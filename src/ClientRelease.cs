@@ -1,7 +1,3 @@
-using System;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-
 /// <summary>
 /// Fields describing one published client build; the values are not checked in this class.
 /// </summary>
